@@ -69,7 +69,7 @@ public class Component : Object
     while (open.Count > 0)
     {
       var t = open.Pop();
-      foreach (var c in t.gameObject.components) if (c is T match) found.Add(match);
+      foreach (var c in t.gameObject.components) if (c is T match && c != null) found.Add(match);
       foreach (var child in t.children) open.Push(child);
     }
     return found.ToArray();
