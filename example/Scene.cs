@@ -62,6 +62,7 @@ public sealed class Scene
   public readonly Re4Rig Rig;
   public readonly Dictionary<string, Transform> Bones = new();
   public bool FirstPerson;
+  private readonly Dictionary<HumanBodyBones, Transform> skeletonBones, metarigBones;
 
   /// Loads the plug-in as BepInEx does: a GameObject with the plug-in added, its config in Paths.ConfigPath.
   public static Plugin LoadPlugin() => new GameObject("BepInEx_Manager").AddComponent<Plugin>();
@@ -71,7 +72,7 @@ public sealed class Scene
     if (TooManyEmotes.Plugin.humanoidSkeletonPrefab == null)
     {
       var prefab = new GameObject("HumanoidSkeleton");
-      BuildHumanoid(prefab.transform, null);
+      BuildHumanoid(prefab.transform);
       TooManyEmotes.Plugin.humanoidSkeletonPrefab = prefab;
     }
 
@@ -82,14 +83,15 @@ public sealed class Scene
 
     var skeleton = Child("HumanoidSkeleton", playerObject.transform);
     var animator = skeleton.gameObject.AddComponent<Animator>();
-    BuildHumanoid(skeleton, animator);
+    skeletonBones = BuildHumanoid(skeleton);
+    foreach (var kv in skeletonBones) animator.humanBones[kv.Key] = kv.Value;
     Emotes = playerObject.AddComponent<EmoteControllerPlayer>();
     Emotes.playerController = Player;
     Emotes.animator = animator;
     Emotes.humanoidSkeleton = skeleton;
     Emotes.propsParent = Child("EmoteProps", skeleton);
     Emotes.metarig = Child("metarig", playerObject.transform);
-    BuildHumanoid(Emotes.metarig, null);
+    metarigBones = BuildHumanoid(Emotes.metarig);
     EmoteControllerPlayer.allPlayerEmoteControllers[Player] = Emotes;
 
     Rig = Child(character, playerObject.transform).gameObject.AddComponent<Re4Rig>();
@@ -117,38 +119,28 @@ public sealed class Scene
   public void Frame(float seconds = 0.05f)
   {
     Time.Step(seconds);
-    if (Emotes.isPerformingEmote) Wave(Emotes.humanoidSkeleton);
-    else if (Player.performingEmote) Wave(Emotes.metarig);
+    if (Emotes.isPerformingEmote) Wave(skeletonBones);
+    else if (Player.performingEmote) Wave(metarigBones);
     NativePoseBridge.Apply(Player, Rig, NativeInteractions.For(Player), FirstPerson);
   }
 
   /// The emote's animation: the right arm raised and waving, the hips dipped.
-  private static void Wave(Transform skeleton)
+  private static void Wave(Dictionary<HumanBodyBones, Transform> skeleton)
   {
-    var hips = skeleton.GetChild(0);
-    hips.localPosition = new Vector3(0, 0.95f - Dip, 0);
-    var upperArm = Find(skeleton, "RightUpperArm");
-    upperArm.localRotation = Quaternion.AngleAxis(80, Vector3.forward);
-    upperArm.GetChild(0).localRotation = Quaternion.AngleAxis(20 + 25 * MathF.Sin(Time.time * 8), Vector3.forward);
+    skeleton[HumanBodyBones.Hips].localPosition = new Vector3(0, 0.95f - Dip, 0);
+    skeleton[HumanBodyBones.RightUpperArm].localRotation = Quaternion.AngleAxis(80, Vector3.forward);
+    skeleton[HumanBodyBones.RightLowerArm].localRotation = Quaternion.AngleAxis(20 + 25 * MathF.Sin(Time.time * 8), Vector3.forward);
   }
 
-  private static void BuildHumanoid(Transform root, Animator animator)
+  private static Dictionary<HumanBodyBones, Transform> BuildHumanoid(Transform root)
   {
     var made = new Dictionary<HumanBodyBones, Transform>();
     foreach (var b in Humanoid)
     {
-      var bone = made[b.Bone] = Child(b.Bone.ToString(), b.Bone == b.Parent ? root : made[b.Parent]);
-      bone.localPosition = new Vector3(b.X, b.Y, b.Z);
-      if (animator != null) animator.humanBones[b.Bone] = bone;
+      made[b.Bone] = Child(b.Bone.ToString(), b.Bone == b.Parent ? root : made[b.Parent]);
+      made[b.Bone].localPosition = new Vector3(b.X, b.Y, b.Z);
     }
-  }
-
-  private static Transform Find(Transform under, string name)
-  {
-    if (under.name == name) return under;
-    for (int i = 0; i < under.childCount; i++)
-      if (Find(under.GetChild(i), name) is Transform found) return found;
-    return null;
+    return made;
   }
 
   private static Transform Child(string name, Transform parent)

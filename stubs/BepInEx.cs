@@ -15,19 +15,17 @@ namespace BepInEx
   [AttributeUsage(AttributeTargets.Class)]
   public sealed class BepInPlugin : Attribute
   {
-    public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
+    public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
     public string GUID { get; }
     public string Name { get; }
-    public string Version { get; }
   }
 
   [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
   public sealed class BepInDependency : Attribute
   {
     public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-    public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
-    public string DependencyGUID { get; }
-    public DependencyFlags Flags { get; }
+    /// The loader starts a plug-in after those it depends on; here the host loads them in that order.
+    public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
   }
 
   public static class Paths

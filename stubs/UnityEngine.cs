@@ -195,7 +195,6 @@ public struct Vector3
   internal static Vector3 From(N.Vector3 v) => new(v.X, v.Y, v.Z);
 
   public float sqrMagnitude => Sys.LengthSquared();
-  public float magnitude => Sys.Length();
   public Vector3 normalized => sqrMagnitude > 1e-20f ? From(N.Vector3.Normalize(Sys)) : zero;
   public void Normalize() => this = normalized;
 
