@@ -181,9 +181,13 @@ public class PluginTests : IDisposable
     s.Emote(HumanBodyBones.Hips).localPosition = new Vector3(0, 1.05f, 0);
     s.Emote(HumanBodyBones.LeftLowerLeg).localPosition = s.Emote(HumanBodyBones.RightLowerLeg).localPosition = new Vector3(0, -0.63f, 0);
     var prefab = SourceRig.Build(animator, TooManyEmotes.Plugin.humanoidSkeletonPrefab);
-    Assert.Equal(("skeleton prefab", 0.9f, 1.0f), (prefab.RestSource, prefab.HipsHeight, prefab.HipsFromGround().y), new Near());
+    Assert.Equal("skeleton prefab", prefab.RestSource);
+    Assert.Equal(0.9f, prefab.HipsHeight, 4);
+    Assert.Equal(1.0f, prefab.HipsFromGround().y, 4);
     var live = SourceRig.Build(animator, new GameObject("a prefab without the bones"));
-    Assert.Equal(("live skeleton", 1.1f, 1.1f), (live.RestSource, live.HipsHeight, live.HipsFromGround().y), new Near());
+    Assert.Equal("live skeleton", live.RestSource);
+    Assert.Equal(1.1f, live.HipsHeight, 4);
+    Assert.Equal(1.1f, live.HipsFromGround().y, 4);
     s.Emote(HumanBodyBones.LeftUpperLeg).localPosition = s.Emote(HumanBodyBones.RightUpperLeg).localPosition = new Vector3(0, 1.2f, 0);
     var upside = SourceRig.Build(animator, null);
     Assert.False(upside.Valid);
@@ -368,12 +372,5 @@ public class PluginTests : IDisposable
     log = Host.Log();
     Assert.Equal(1, Count(log, "Retargeting emotes onto 'J8 quiet'"));
     Assert.DoesNotContain("Humanoid map", log);
-  }
-
-  private sealed class Near : System.Collections.Generic.IEqualityComparer<(string, float, float)>
-  {
-    public bool Equals((string, float, float) a, (string, float, float) b) =>
-      a.Item1 == b.Item1 && Math.Abs(a.Item2 - b.Item2) < 1e-4f && Math.Abs(a.Item3 - b.Item3) < 1e-4f;
-    public int GetHashCode((string, float, float) v) => 0;
   }
 }
