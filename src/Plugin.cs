@@ -10,8 +10,8 @@ namespace REEmotes;
 
 // Hard dependencies: Patch() hooks methods of both mods.
 [BepInPlugin(Guid, Name, Version)]
-[BepInDependency("re4company.overhaul", BepInDependency.DependencyFlags.HardDependency)]
-[BepInDependency("FlipMods.TooManyEmotes", BepInDependency.DependencyFlags.HardDependency)]
+[BepInDependency(Re4GameplayGuid, BepInDependency.DependencyFlags.HardDependency)]
+[BepInDependency(TooManyEmotesGuid, BepInDependency.DependencyFlags.HardDependency)]
 public sealed class Plugin : BaseUnityPlugin
 {
   public const string Guid = "link.reemotes";
@@ -62,11 +62,11 @@ public sealed class Plugin : BaseUnityPlugin
   private void Patch()
   {
     // Looked up by name through the assembly that holds Re4Rig.
-    var reType = typeof(Re4Rig).Assembly.GetType("RE4Company.NativePoseBridge");
-    if (reType == null) throw new System.MissingMemberException("RE4Company.NativePoseBridge not found (RE4Gameplay version changed?)");
+    var bridgeType = typeof(Re4Rig).Assembly.GetType("RE4Company.NativePoseBridge");
+    if (bridgeType == null) throw new System.MissingMemberException("RE4Company.NativePoseBridge not found (RE4Gameplay version changed?)");
 
     // Apply is the only required hook. The others are optional and are skipped if not found.
-    var apply = AccessTools.Method(reType, "Apply") ?? throw new System.MissingMemberException("NativePoseBridge.Apply not found");
+    var apply = AccessTools.Method(bridgeType, "Apply") ?? throw new System.MissingMemberException("NativePoseBridge.Apply not found");
     // Harmony hands the prefix's RootState to the postfix through __state.
     harmony.Patch(apply,
       prefix: new HarmonyMethod(typeof(BridgePatches), nameof(BridgePatches.ApplyPrefix)),
@@ -81,10 +81,10 @@ public sealed class Plugin : BaseUnityPlugin
     else Log.LogWarning("RE4Gameplay's NativeInteractions.For wasn't found; emotes after landing can't be repaired.");
 
     // Without Forget or Clear, state for removed rigs is dropped only by the periodic Prune.
-    var forget = AccessTools.Method(reType, "Forget");
+    var forget = AccessTools.Method(bridgeType, "Forget");
     if (forget != null)
       harmony.Patch(forget, postfix: new HarmonyMethod(typeof(BridgePatches), nameof(BridgePatches.ForgetPostfix)));
-    var clear = AccessTools.Method(reType, "Clear");
+    var clear = AccessTools.Method(bridgeType, "Clear");
     if (clear != null)
       harmony.Patch(clear, postfix: new HarmonyMethod(typeof(BridgePatches), nameof(BridgePatches.ClearPostfix)));
 
