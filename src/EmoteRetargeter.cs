@@ -83,7 +83,7 @@ internal static class EmoteRetargeter
 
       // Scale emote props to the RE character's size. Only for TooManyEmotes'
       // emotes, not Lethal Company's own dance/point.
-      if (modEmote && Plugin.ScaleProps.Value) ScaleProps(ec, target);
+      if (modEmote && Plugin.ScaleEmoteProps.Value) ScaleProps(ec, target);
     }
     catch (Exception e) { Report("apply:" + e.GetType().Name, $"Emote retarget failed for {p.playerUsername}: {e}"); }
   }

@@ -23,7 +23,7 @@ public sealed class Plugin : BaseUnityPlugin
   internal static ManualLogSource Log;
   internal static ConfigEntry<bool> Enabled;
   internal static ConfigEntry<float> BlendInSeconds;
-  internal static ConfigEntry<bool> ScaleProps;
+  internal static ConfigEntry<bool> ScaleEmoteProps;
   internal static ConfigEntry<bool> VanillaEmotes;
   internal static ConfigEntry<bool> RepairEmoteState;
   internal static ConfigEntry<bool> LogRig;
@@ -37,7 +37,7 @@ public sealed class Plugin : BaseUnityPlugin
       "Retarget TooManyEmotes emotes onto RE4Gameplay characters (Leon, Ada, HUNK, Krauser, RE5Gameplay's Chris and Sheva, and other add-on suits that use RE4Gameplay's skeleton). Turn off to fall back to RE4Gameplay's own emote handling.");
     BlendInSeconds = Config.Bind("General", "BlendInSeconds", 0.2f,
       new ConfigDescription("How long the character takes to blend into an emote.", new AcceptableValueRange<float>(0f, 1f)));
-    ScaleProps = Config.Bind("General", "ScaleEmoteProps", true,
+    ScaleEmoteProps = Config.Bind("General", "ScaleEmoteProps", true,
       "Resize and reposition emote props (instruments, signs and so on) to match the RE character's size, so they line up with the hands.");
     VanillaEmotes = Config.Bind("General", "VanillaEmotes", true,
       "Also retarget Lethal Company's own emotes (dance and point, keys 1 and 2).");

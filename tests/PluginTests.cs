@@ -55,7 +55,7 @@ public class PluginTests : IDisposable
   {
     REEmotes.Plugin.Enabled.Value = true;
     REEmotes.Plugin.BlendInSeconds.Value = 0f;
-    REEmotes.Plugin.ScaleProps.Value = true;
+    REEmotes.Plugin.ScaleEmoteProps.Value = true;
     REEmotes.Plugin.VanillaEmotes.Value = true;
     REEmotes.Plugin.RepairEmoteState.Value = true;
     REEmotes.Plugin.LogRig.Value = false;
@@ -279,7 +279,7 @@ public class PluginTests : IDisposable
     var moved = Emoting("J5 moved");
     moved.Emotes.propsParent.parent = moved.Player.transform;
     var off = Emoting("J5 off");
-    REEmotes.Plugin.ScaleProps.Value = false;
+    REEmotes.Plugin.ScaleEmoteProps.Value = false;
     moved.Frame();
     off.Frame();
     Assert.Equal(Vector3.one, moved.Emotes.propsParent.localScale);
