@@ -256,35 +256,35 @@ namespace REEmotes {
             parent = ancestor.parent;
             if (parent == null) throw new InvalidOperationException("the skeleton has no parent object");
 
-            var mirror = new List<Transform>();
+            var kept = new List<Transform>();
             foreach (var candidate in index.Keys) {
                 var outer = candidate;
                 while (outer.parent != null && index.ContainsKey(outer.parent)) outer = outer.parent;
                 // Kept bones reach the shared parent through listed bones only. So every kept
                 // bone's parent is either the shared parent or another kept bone, and
                 // slot[bone.parent] always resolves.
-                if (outer.parent == parent) mirror.Add(candidate);
+                if (outer.parent == parent) kept.Add(candidate);
             }
             // Parents first.
-            mirror.Sort((a, b) => Depth(a).CompareTo(Depth(b)));
+            kept.Sort((a, b) => Depth(a).CompareTo(Depth(b)));
 
             step = "reading bind poses";
             // Local bind pose under the shared parent: mesh matrices where the rig has them,
             // otherwise the rig's rest offsets or local transform, walked down from the top.
             var restPos = new Dictionary<Transform, Vector3>();
             var restRot = new Dictionary<Transform, Quaternion>();
-            BindPoses(mirror, restPos, restRot);
+            BindPoses(kept, restPos, restRot);
 
             // When Re4Rig has no private "rest" field, or it does not hold a Vector3[], bones fall
             // back to localPosition.
-            var constructed = RestField?.GetValue(Rig) as Vector3[];
+            var recordedRest = RestField?.GetValue(Rig) as Vector3[];
             step = "filling missing rest poses";
             // Parent-first order guarantees bone.parent is filled before its child. A bone without
             // a bind pose takes its parent's rotation, as if its own local rotation were identity.
-            foreach (var bone in mirror) {
+            foreach (var bone in kept) {
                 if (restPos.ContainsKey(bone)) continue;
                 var local = bone.localPosition;
-                if (constructed != null && index.TryGetValue(bone, out var i) && i < constructed.Length) local = constructed[i];
+                if (recordedRest != null && index.TryGetValue(bone, out var i) && i < recordedRest.Length) local = recordedRest[i];
                 if (bone.parent == parent) {
                     restPos[bone] = local;
                     restRot[bone] = Quaternion.identity;
@@ -314,7 +314,7 @@ namespace REEmotes {
             framePosition = frameRotation * -grounded;
 
             step = "building the rest pose";
-            rigBones = mirror.ToArray();
+            rigBones = kept.ToArray();
             int count = rigBones.Length;
             var slot = new Dictionary<Transform, int>();
             for (int i = 0; i < count; i++) slot[rigBones[i]] = i;
@@ -431,8 +431,8 @@ namespace REEmotes {
             return byId.TryGetValue(id, out var bone) ? bone : null;
         }
 
-        private void BindPoses(List<Transform> mirror, Dictionary<Transform, Vector3> restPos, Dictionary<Transform, Quaternion> restRot) {
-            var members = new HashSet<Transform>(mirror);
+        private void BindPoses(List<Transform> kept, Dictionary<Transform, Vector3> restPos, Dictionary<Transform, Quaternion> restRot) {
+            var members = new HashSet<Transform>(kept);
             var toLocal = parent.worldToLocalMatrix;
             var renderers = new List<SkinnedMeshRenderer>();
             renderers.AddRange(Rig.GetComponentsInChildren<SkinnedMeshRenderer>(true));
