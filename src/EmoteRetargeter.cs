@@ -10,7 +10,7 @@ namespace REEmotes;
 /// Retargets TooManyEmotes' emotes onto RE4Gameplay rigs.
 internal static class EmoteRetargeter
 {
-  private static int calls = 0;
+  private static int calls;
   /// <summary>
   /// One emote run per rig. A new controller or a gap of more than 2 frames starts a fresh session,
   /// and with it a fresh blend-in.
@@ -205,8 +205,7 @@ internal static class EmoteRetargeter
     // The original scale is recorded once, so each frame multiplies the original rather than the
     // previous result.
     if (!scaledProps.ContainsKey(ec)) scaledProps[ec] = props.localScale; // original, for restore
-    var baseScale = scaledProps[ec];
-    props.localScale = baseScale * s;
+    props.localScale = scaledProps[ec] * s;
   }
 
   public static void EmoteStopped(EmoteController ec)
