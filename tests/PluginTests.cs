@@ -95,7 +95,7 @@ public class PluginTests : IDisposable
   [Fact]
   public void Retarget_RaisesTheCharactersRightArm_ScalesTheHips_AndPutsTheRigBack()
   {
-    var s = Emoting("J2");
+    var s = Emoting("retarget");
     s.Frame();
     Assert.True(HandOverHead(s));
     // The emote leaves the left arm out straight, so the character's lowered left arm comes up level.
@@ -124,7 +124,7 @@ public class PluginTests : IDisposable
   [Fact]
   public void Retarget_SkeletonWithoutALeftFoot_WarnsOnceAndLeavesTheCharacterToRE4Gameplay()
   {
-    var s = new Scene("J2 no foot");
+    var s = new Scene("no foot");
     s.Emotes.animator.humanBones.Remove(HumanBodyBones.LeftFoot);
     s.Emotes.PerformEmote(Wave);
     s.Frame();
@@ -198,7 +198,7 @@ public class PluginTests : IDisposable
   public void BlendIn_RisesLinearly_AndStartsAgainAfterAGapOrWithAnotherController()
   {
     REEmotes.Plugin.BlendInSeconds.Value = 0.2f;
-    var s = Emoting("J3");
+    var s = Emoting("blend");
     s.Frame();
     Assert.Equal(0f, Weight(s), 3);
     s.Frame();
@@ -224,7 +224,7 @@ public class PluginTests : IDisposable
   [Fact]
   public void VanillaEmote_DrivesTheCharacterFromTheMetarig_WhenVanillaEmotesIsOn()
   {
-    var s = new Scene("J4");
+    var s = new Scene("vanilla");
     s.Player.performingEmote = true;
     s.Frame();
     Assert.True(HandOverHead(s));
@@ -236,7 +236,7 @@ public class PluginTests : IDisposable
   [Fact]
   public void VanillaEmote_MetarigWithoutALeftHand_IsRefusedByName()
   {
-    var s = new Scene("J4 no hand");
+    var s = new Scene("vanilla no hand");
     Array.Find(s.Emotes.metarig.GetComponentsInChildren<Transform>(true), t => t.name == "LeftHand").name = "Glove";
     s.Player.performingEmote = true;
     s.Frame();
@@ -247,7 +247,7 @@ public class PluginTests : IDisposable
   [Fact]
   public void Props_ScaleByTheRatioOfHipHeights_AndComeBackOnStopResetClearAndUnload()
   {
-    var s = new Scene("J5");
+    var s = new Scene("props");
     var props = s.Emotes.propsParent;
     props.localScale = new Vector3(2, 2, 2);
     foreach (var undo in new Action[] { s.Emotes.StopPerformingEmote, s.Emotes.ResetPerformingEmote, NativePoseBridge.Clear,
@@ -267,7 +267,7 @@ public class PluginTests : IDisposable
   [InlineData(0.1f, 0.5f)]
   public void Props_ScaleIsClampedToHalfToThree(float rigScale, float propScale)
   {
-    var s = Emoting("J5 scale " + rigScale);
+    var s = Emoting("props scale " + rigScale);
     s.Rig.transform.localScale = Vector3.one * rigScale;
     s.Frame();
     Assert.Equal(propScale, s.Emotes.propsParent.localScale.x, 3);
@@ -276,9 +276,9 @@ public class PluginTests : IDisposable
   [Fact]
   public void Props_MovedOutFromTheSkeletonOrWithScalingOff_KeepTheirSize()
   {
-    var moved = Emoting("J5 moved");
+    var moved = Emoting("props moved");
     moved.Emotes.propsParent.parent = moved.Player.transform;
-    var off = Emoting("J5 off");
+    var off = Emoting("props off");
     REEmotes.Plugin.ScaleEmoteProps.Value = false;
     moved.Frame();
     off.Frame();
@@ -289,7 +289,7 @@ public class PluginTests : IDisposable
   [Fact]
   public void Repair_TurnsAStuckIdleIntoEmote_WarningOncePerReason()
   {
-    var s = Emoting("J6");
+    var s = Emoting("stuck");
     NativeLeverPose.Set(s.Player, true);
     Assert.Equal(NativeInteractionKind.Emote, NativeInteractions.For(s.Player).Kind);
     Assert.Equal(NativeInteractionKind.Emote, NativeInteractions.For(s.Player).Kind);
@@ -336,7 +336,7 @@ public class PluginTests : IDisposable
   public void ForgetClearAndPrune_DropWhatTheyShould()
   {
     REEmotes.Plugin.BlendInSeconds.Value = 0.2f;
-    var s = Emoting("J7");
+    var s = Emoting("forgotten");
     s.Frame();
     foreach (var drop in new Action[] { () => NativePoseBridge.Forget(s.Rig), NativePoseBridge.Clear })
     {
@@ -347,7 +347,7 @@ public class PluginTests : IDisposable
       s.Frame();
       Assert.Equal(0f, Weight(s), 3);
     }
-    var gone = Emoting("J7 gone");
+    var gone = Emoting("gone");
     gone.Frame();
     UnityEngine.Object.Destroy(gone.Rig.gameObject);
     var rigs = (IDictionary)typeof(EmoteRetargeter).GetField("rigs", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
@@ -360,17 +360,17 @@ public class PluginTests : IDisposable
   public void LogRig_DescribesTheMappingOnce_ElseOneLinePerCharacter()
   {
     REEmotes.Plugin.LogRig.Value = true;
-    Emoting("J8 mapped").Frame();
+    Emoting("mapped").Frame();
     var log = Host.Log();
-    Assert.Contains("REEmotes rig 'J8 mapped': 21 bones, hips 1 units above the feet. Humanoid map: Hips=pelvis", log);
+    Assert.Contains("REEmotes rig 'mapped': 21 bones, hips 1 units above the feet. Humanoid map: Hips=pelvis", log);
     Assert.Contains("RightHand=hand_r", log);
     Assert.Contains("hips 0.9 units above the feet, rest pose from the skeleton prefab", log);
     REEmotes.Plugin.LogRig.Value = false;
-    var quiet = Emoting("J8 quiet");
+    var quiet = Emoting("quiet");
     quiet.Frame();
     quiet.Frame();
     log = Host.Log();
-    Assert.Equal(1, Count(log, "Retargeting emotes onto 'J8 quiet'"));
+    Assert.Equal(1, Count(log, "Retargeting emotes onto 'quiet'"));
     Assert.DoesNotContain("Humanoid map", log);
   }
 }
